@@ -1,7 +1,6 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
-using System.Threading;
 using Microsoft.Applications.Telemetry;
 using Microsoft.Applications.Telemetry.Azure;
 using Microsoft.Applications.Telemetry.Settings;
@@ -82,13 +81,12 @@ namespace Tests
         public void MetricsAggregatorSendsCountSumMinMax()
         {
             LogManager.Initialize("tenant");
-            LogManager.Metrics.ConfigureAggregators(TimeSpan.FromMilliseconds(50));
             var latency = LogManager.Metrics.AggregatorBuilder.Build("Latency");
             latency.Add(1);
             latency.Add(5);
             latency.Add(3);
-            Thread.Sleep(300);
-            LogManager.Flush();
+            LogManager.Metrics.ConfigureAggregators(TimeSpan.FromMilliseconds(50));
+            FlushUntil(() => Collector.Named("Latency").Any());
 
             var properties = Assert.Single(Collector.Named("Latency")).Record.GetProperty("properties");
             Assert.Equal(new[] { "3", "9", "1", "5" }, new[] { "Count", "Sum", "Min", "Max" }.Select(key => properties.Get(key)));

@@ -4,6 +4,7 @@ using System.Linq;
 using System.Net;
 using System.Net.Sockets;
 using System.Text.Json;
+using System.Threading;
 using System.Threading.Tasks;
 using Microsoft.Applications.Telemetry.Azure;
 using Xunit;
@@ -79,6 +80,16 @@ namespace Tests
         {
             _variables.Add(variable);
             Environment.SetEnvironmentVariable(variable, value);
+        }
+
+        /// <summary>Flushes until done holds, for what timers send; five seconds at the most.</summary>
+        protected static void FlushUntil(Func<bool> done)
+        {
+            for (var attempt = 0; attempt < 100 && !done(); attempt++)
+            {
+                Thread.Sleep(50);
+                LogManager.Flush();
+            }
         }
 
         public void Dispose()
