@@ -5,8 +5,8 @@
  * a stop transition. Every Initialize overload follows the same order: build the settings,
  * initialize the static manager, then call SetupBeacons. That order matters because SetupBeacons
  * reads the settings back from the manager. Sending, flushing and settings queries are forwarded
- * to StaticTelemetryManager, and BackToUninitialized disposes the beacon listener before it resets
- * the manager.
+ * to StaticTelemetryManager, and BackToUninitialized disposes the beacon listener and unsubscribes
+ * from Stopping before it resets the manager.
  */
 using System;
 using System.Collections.Generic;
@@ -250,6 +250,7 @@ namespace Microsoft.Applications.Telemetry.Azure
                 BeaconSystemListener.Dispose();
                 BeaconSystemListener = null;
             }
+            RoleEnvironment.Stopping -= RoleEnvironment_Stopping;
             StaticTelemetryManager.BackToUninitialized();
         }
 
@@ -262,7 +263,8 @@ namespace Microsoft.Applications.Telemetry.Azure
                 SetupBeaconPerfCounters();
 
                 // Stopping is raised when the role is shutting down, and RoleEnvironment_Stopping
-                // then logs the stop beacon.
+                // then logs the stop beacon; a second initialization subscribes only once.
+                RoleEnvironment.Stopping -= RoleEnvironment_Stopping;
                 RoleEnvironment.Stopping += RoleEnvironment_Stopping;
 
                 // The start beacon is logged after the counters are scheduled, through the logger
