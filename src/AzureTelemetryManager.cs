@@ -43,7 +43,7 @@ namespace Microsoft.Applications.Telemetry.Azure
         /// One tick is 100 nanoseconds, so ten ticks make one microsecond; this is used to express
         /// TTLs in microseconds.
         /// </summary>
-        private static readonly long TicksPerMicrosecond = 10;
+        private static readonly long TicksPerMicrosecond = TimeSpan.TicksPerMicrosecond;
 
         /// <summary>
         /// This field is null until SetupBeaconPerfCounters creates the listener, and null again
@@ -277,7 +277,7 @@ namespace Microsoft.Applications.Telemetry.Azure
         {
             // 30 days is 25,920,000,000,000 ticks, and dividing by 10 gives a TTL of
             // 2,592,000,000,000 microseconds.
-            long ttl = (long)TimeSpan.FromDays(30).Ticks / TicksPerMicrosecond;
+            long ttl = TimeSpan.FromDays(30).Ticks / TicksPerMicrosecond;
             // This uses the same AzureRoleState name as the start beacon, so start and stop show
             // up as transitions of one state.
             InternalLogManager.GetLogger().LogStateTransition("AzureRoleState", "RoleStopBegun", ttl: ttl);
@@ -286,7 +286,7 @@ namespace Microsoft.Applications.Telemetry.Azure
         internal static void RoleStartBeacon()
         {
             // The TTL is the same 30 days in microseconds as the stop beacon uses.
-            long ttl = (long)TimeSpan.FromDays(30).Ticks / TicksPerMicrosecond;
+            long ttl = TimeSpan.FromDays(30).Ticks / TicksPerMicrosecond;
             InternalLogManager.GetLogger().LogStateTransition("AzureRoleState", "RoleStarted", ttl: ttl);
         }
 
