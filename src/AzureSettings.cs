@@ -29,8 +29,6 @@ namespace Microsoft.Applications.Telemetry.Azure
                 builder = new TelemetryManagerSettingsBuilder(false);
             }
 
-            var settingsInjector = new SettingsInjector(NamespacePrefix);
-
             // The role identifiers are read here, so this is where RoleEnvironment is first
             // queried for them.
             builder.Identifiers = TelemetryManagerSettingsBuilder.MergeWithReservedIdentifiers(PrepareAutoIdentifiers(), builder.Identifiers);
@@ -42,7 +40,7 @@ namespace Microsoft.Applications.Telemetry.Azure
 
             // GetConfigurationValue is passed as the lookup, so a missing or unreadable key
             // reaches the injector as null.
-            return settingsInjector.InjectSettings(AzureInformation.GetConfigurationValue, builder);
+            return new SettingsInjector(NamespacePrefix).InjectSettings(AzureInformation.GetConfigurationValue, builder);
         }
 
         public static Dictionary<string, string> PrepareAutoIdentifiers()

@@ -295,8 +295,7 @@ namespace Microsoft.Applications.Telemetry.Azure
             // The listener is created before scheduling, because ScheduleBeaconPerfCounters calls
             // into this field and needs it to be non-null.
             BeaconSystemListener = new SystemListener();
-            var settings = AzureTelemetryManager.GetImmutableTelemetryManagerSettings();
-            var csvPerfCounters = settings.AdditionalPerformanceCounters;
+            var csvPerfCounters = AzureTelemetryManager.GetImmutableTelemetryManagerSettings().AdditionalPerformanceCounters;
             if (!String.IsNullOrEmpty(csvPerfCounters))
             {
                 // The value is split on commas without trimming. For example, "\A\B,\C\D" yields
